@@ -46,6 +46,7 @@ namespace Rendalor.Examples.ZrTest
         private Button openMT1040Button;
         private Button openAttButton;
         private Button openOsaSession;
+        private Button closeSessionButton;
         private GroupBox groupBox3;
         private ComboBox comboBoxRX;
         private Label LabelRx;
@@ -222,6 +223,7 @@ namespace Rendalor.Examples.ZrTest
             openMT1040Button = new Button();
             openAttButton = new Button();
             openOsaSession = new Button();
+            closeSessionButton = new Button();
             groupBox3 = new GroupBox();
             rxType = new Label();
             txType = new Label();
@@ -324,6 +326,7 @@ namespace Rendalor.Examples.ZrTest
             groupBox2.Controls.Add(openMT1040Button);
             groupBox2.Controls.Add(openAttButton);
             groupBox2.Controls.Add(openOsaSession);
+            groupBox2.Controls.Add(closeSessionButton);
             groupBox2.Location = new Point(12, 3);
             groupBox2.Name = "groupBox2";
             groupBox2.Size = new Size(663, 104);
@@ -378,6 +381,13 @@ namespace Rendalor.Examples.ZrTest
             openOsaSession.TabIndex = 40;
             openOsaSession.Text = "MS9740B";
             openOsaSession.Click += new EventHandler(OpenOsaSession_Click);
+            // closeSessionButton
+            closeSessionButton.Location = new Point(122, 7);
+            closeSessionButton.Name = "closeSessionButton";
+            closeSessionButton.Size = new Size(95, 25);
+            closeSessionButton.TabIndex = 48;
+            closeSessionButton.Text = "Close";
+            closeSessionButton.Click += new EventHandler(CloseSession_Click);
             // groupBox3
             groupBox3.BackColor = Color.FromArgb(255, 255, 192);
             groupBox3.Controls.Add(rxType);
@@ -581,6 +591,7 @@ namespace Rendalor.Examples.ZrTest
             writeButtonATT.Size = new Size(103, 26);
             writeButtonATT.TabIndex = 34;
             writeButtonATT.Text = "Write";
+            writeButtonATT.Click += new EventHandler(WriteButtonATT_Click);
             // queryButtonATT
             queryButtonATT.Location = new Point(375, 68);
             queryButtonATT.Name = "queryButtonATT";
@@ -760,9 +771,11 @@ namespace Rendalor.Examples.ZrTest
         {
             using (var sr = new SelectResource())
             {
-                // CreateResource returns null when the dialog is cancelled or opening fails, and
-                // that null overwrites any session already open.
-                mbOsaSession = CreateResource(sr);
+                // CreateResource returns null when the dialog is cancelled or opening fails; the
+                // session and address already there then stay.
+                MessageBasedSession session = CreateResource(sr);
+                if (session == null) return;
+                mbOsaSession = session;
                 mbOsaSession.TimeoutMilliseconds = 10000;
                 visaOSA.Text = sr.ResourceName;
             }
@@ -775,7 +788,9 @@ namespace Rendalor.Examples.ZrTest
         {
             using (var sr = new SelectResource())
             {
-                mbAttSession = CreateResource(sr);
+                MessageBasedSession session = CreateResource(sr);
+                if (session == null) return;
+                mbAttSession = session;
                 visaATT.Text = sr.ResourceName;
             }
         }
@@ -1564,6 +1579,19 @@ namespace Rendalor.Examples.ZrTest
             finally
             {
                 Cursor.Current = Cursors.Default;
+            }
+        }
+
+        private void WriteButtonATT_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                string command = ReplaceCommonEscapeSequences(writeTextBoxATT.Text);
+                mbAttSession.RawIO.Write(command);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
             }
         }
 
