@@ -34,7 +34,7 @@ namespace InstrumentSim
         private readonly List<TcpClient> clients = new List<TcpClient>();
         private readonly Dictionary<string, string> analyserSettings = new Dictionary<string, string>();
         private readonly Dictionary<string, string> attenuatorSettings = new Dictionary<string, string>();
-        private readonly TesterModule[] modules = { new TesterModule(1), new TesterModule(2) };
+        private readonly TesterModule[] modules = { new TesterModule(), new TesterModule() };
         private readonly Queue<string> testerErrors = new Queue<string>();
         private double attenuation;
         private double attenuatorWavelength = 1550;
@@ -107,12 +107,13 @@ namespace InstrumentSim
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
+                    string command = line.Trim();
                     string reply = null;
                     lock (sync)
                     {
                         try
                         {
-                            reply = line.Trim() == "" ? null : handle(line.Trim());
+                            reply = command == "" ? null : handle(command);
                         }
                         catch (Exception)
                         {
@@ -282,7 +283,7 @@ namespace InstrumentSim
                     attached = started;
                     return null;
                 case "INST:CONN":
-                    TesterModule found = modules.FirstOrDefault(module => module.ApplicationId != null && module.ApplicationId == argument);
+                    TesterModule found = modules.FirstOrDefault(module => module.ApplicationId == argument);
                     if (found == null)
                     {
                         testerErrors.Enqueue("-222,\"No such module: " + argument + "\"");

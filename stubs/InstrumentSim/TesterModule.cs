@@ -10,18 +10,12 @@ namespace InstrumentSim
     /// </summary>
     public class TesterModule
     {
-        public readonly int Slot;
         public readonly Dictionary<string, string> Settings = new Dictionary<string, string>();
         public string ApplicationId;
         public string Application;
         private bool measuring;
         private double uncorrectedFrames;
         private DateTime counted;
-
-        public TesterModule(int slot)
-        {
-            Slot = slot;
-        }
 
         public long UncorrectedFrames
         {
