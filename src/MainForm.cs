@@ -1046,7 +1046,7 @@ namespace Rendalor.Examples.ZrTest
             mbOsaSession.TimeoutMilliseconds = 10000;
             mbAttSession = (MessageBasedSession)resourceManager.Open(visaATT.Text);
 
-            currentAtt.Attenuation(50.0);
+            WriteATT(currentAtt.Attenuation(50.0));
             WriteMS9740B("AUT");
             QueryMS9740B("*OPC?");
 
@@ -1178,16 +1178,15 @@ namespace Rendalor.Examples.ZrTest
             {
                 if (stopRequest) break;
                 ResultSummary result = SingleMeasure(att, 30, true, true);
-                // finalResult keeps the last step measured, so if the loop ends on stop or passes
-                // 50 dB it holds a failing step, not the rOSNR.
-                finalResult = new ResultSummary(result.att, result.osaOSNR, result.regisOSNR, result.correctedBit, result.uncorrectedFrames, result.linkup, result.txPower, result.rxPower);
+                // Only the first step that passes is kept in finalResult: it is the rOSNR.
                 if (result.linkup && Convert.ToDouble(result.uncorrectedFrames) == 0)
                 {
+                    finalResult = new ResultSummary(result.att, result.osaOSNR, result.regisOSNR, result.correctedBit, result.uncorrectedFrames, result.linkup, result.txPower, result.rxPower);
                     break;
                 }
             }
-            // finalResult is null only when no precise step ran, for example when a stop was asked
-            // before the first one.
+            // finalResult is null when no precise step passed: the run was stopped or went past
+            // 50 dB.
             if (finalResult == null)
             {
                 MessageBox.Show("Remove the folder and Start test again. ");
