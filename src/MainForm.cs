@@ -190,6 +190,7 @@ namespace Rendalor.Examples.ZrTest
                 // CSVファイルの一行を読み込む
                 comboBoxChannel.Items.Add(sr.ReadLine());
             }
+            sr.Close();
         }
 
         /// <summary>
@@ -1040,8 +1041,7 @@ namespace Rendalor.Examples.ZrTest
             wavelength = comboBoxChannel.SelectedItem.ToString().Split(',')[3].Replace("nm", "").Trim();
 
             currentAtt = attMap[comboBoxAtt.SelectedItem.ToString()];
-            // These sessions are opened again below without closing these first, so the first pair
-            // stays open until it is collected.
+            // These sessions are disposed and opened again below.
             mbOsaSession = (MessageBasedSession)resourceManager.Open(visaOSA.Text);
             mbOsaSession.TimeoutMilliseconds = 10000;
             mbAttSession = (MessageBasedSession)resourceManager.Open(visaATT.Text);
@@ -1076,11 +1076,13 @@ namespace Rendalor.Examples.ZrTest
 
             currentDirectory = baseFolder + "\\Result\\" + dutPairNameFull + "\\" + currentChannelText;
             // A run stops at this point if the folder for this DUT pair and channel already
-            // exists, so earlier results are never overwritten, but the sessions and sockets
-            // opened above stay open.
+            // exists, so earlier results are never overwritten; the sessions opened above are
+            // disposed.
             if (Directory.Exists(currentDirectory))
             {
                 MessageBox.Show("Folder Exists");
+                mbAttSession.Dispose();
+                mbOsaSession.Dispose();
                 return;
             }
             System.IO.Directory.CreateDirectory(currentDirectory);
@@ -1093,14 +1095,16 @@ namespace Rendalor.Examples.ZrTest
             ms9740SaveTo = (comboBoxMs9740Save.SelectedItem.ToString().Equals("Internal") ? "D" : "E");
             signalSpan = Convert.ToDouble(textBoxSignalWidth.Text);
 
+            mbOsaSession.Dispose();
+            mbAttSession.Dispose();
             mbOsaSession = (MessageBasedSession)resourceManager.Open(visaOSA.Text);
             mbOsaSession.TimeoutMilliseconds = 10000;
             mbAttSession = (MessageBasedSession)resourceManager.Open(visaATT.Text);
 
             
             CreateMT1040Socket();
-            // The test runs on a worker thread so the Stop button can set stopRequest; every UI
-            // update from it goes through Invoke.
+            // The test runs on a worker thread so the Stop button can set stopRequest; every control
+            // it reads or updates goes through Invoke.
             Thread thread = new Thread(new ThreadStart(TestThread));
             thread.Start();
         }
@@ -1119,8 +1123,8 @@ namespace Rendalor.Examples.ZrTest
             WriteMS9740B("AP LD");
             WriteMS9740B("AP LD,NOISE,POINT");
             WriteMS9740B("AP LD,SIGNAL,WL,THRESHOLD,3");  // Use Delta distance from peak
-            WriteMS9740B("AP LD,NP, " + textBoxNoisePosition.Text);
-            WriteMS9740B("AP LD, SIGNAL, LV, INTG," + textBoxSignalWidth.Text);
+            WriteMS9740B("AP LD,NP, " + (string)textBoxNoisePosition.Invoke(new Func<string>(() => textBoxNoisePosition.Text)));
+            WriteMS9740B("AP LD, SIGNAL, LV, INTG," + (string)textBoxSignalWidth.Invoke(new Func<string>(() => textBoxSignalWidth.Text)));
             WriteMS9740B("AP LD, SIGNAL, SL,SIG");
             WriteMS9740B("AP LD, NDW, 10.0");
 
@@ -1192,12 +1196,16 @@ namespace Rendalor.Examples.ZrTest
                 MessageBox.Show("Remove the folder and Start test again. ");
                 StopMT1040();
                 mt1040SocketRx.Close();
+                mt1040SocketTx.Close();
+                mbAttSession.Dispose();
+                mbOsaSession.Dispose();
                 return;
             }
             AddResultTable("rOSNR(OSA)=" + finalResult.osaOSNR + " OSNR(REG)=" + finalResult.regisOSNR + ", ATT=" + finalResult.att + ", RX=" + finalResult.rxPower + ", TX=" + finalResult.txPower);
             File.WriteAllText(currentDirectory + "\\rOSNR.txt", finalResult.osaOSNR + "," + finalResult.regisOSNR);
             StopMT1040();
             mt1040SocketRx.Close();
+            mt1040SocketTx.Close();
 
             mbAttSession.Dispose();
             mbOsaSession.Dispose();
@@ -1234,7 +1242,7 @@ namespace Rendalor.Examples.ZrTest
             WriteATT(currentAtt.Attenuation(att));
 
             // Convert.ToInt16 limits the wait box to 32767 ms; larger or non-numeric text throws.
-            Thread.Sleep((short)Convert.ToInt16(textBoxWaitAtt.Text));
+            Thread.Sleep((short)Convert.ToInt16((string)textBoxWaitAtt.Invoke(new Func<string>(() => textBoxWaitAtt.Text))));
 
             if (manualStart)
             {
@@ -1616,8 +1624,15 @@ namespace Rendalor.Examples.ZrTest
 
         private void WriteButtonMT1040_Click(object sender, EventArgs e)
         {
-            string command = ReplaceCommonEscapeSequences(writeTextBoxMT1040.Text);
-            mt1040SocketRx.WriteString(command);
+            try
+            {
+                string command = ReplaceCommonEscapeSequences(writeTextBoxMT1040.Text);
+                mt1040SocketRx.WriteString(command);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
         }
 
         private void ButtonStop_Click(object sender, EventArgs e)

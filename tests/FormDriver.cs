@@ -33,17 +33,14 @@ namespace Rendalor.Examples.ZrTest.Tests
 
         /// <summary>
         /// Puts the sample duts.txt and channels.csv in place, the DUT list replaced where one is given,
-        /// and removes the Result folder. channels.csv is written once: MainForm leaves it open.
+        /// and removes the Result folder.
         /// </summary>
         public static void PrepareDesktop(string duts = null)
         {
             string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
             Directory.CreateDirectory(ROSNR);
             File.WriteAllText(Path.Combine(ROSNR, "duts.txt"), duts ?? File.ReadAllText(Path.Combine(sample, "duts.txt")));
-            if (!File.Exists(Path.Combine(ROSNR, "channels.csv")))
-            {
-                File.Copy(Path.Combine(sample, "channels.csv"), Path.Combine(ROSNR, "channels.csv"));
-            }
+            File.Copy(Path.Combine(sample, "channels.csv"), Path.Combine(ROSNR, "channels.csv"), true);
             if (Directory.Exists(Path.Combine(ROSNR, "Result")))
             {
                 Directory.Delete(Path.Combine(ROSNR, "Result"), true);

@@ -171,6 +171,9 @@ namespace Rendalor.Examples.ZrTest.Tests
         {
             Run(form =>
             {
+                // Before the tester is opened there is no connection: Write says so.
+                Press(form, "writeButtonMT1040");
+                Assert.Single(messages);
                 Press(form, "openMT1040Button");
                 FormDriver.Find<TextBox>(form, "writeTextBoxMT1040").Text = "INST:CONN 2";
                 Press(form, "writeButtonMT1040");
@@ -178,7 +181,7 @@ namespace Rendalor.Examples.ZrTest.Tests
                 Press(form, "queryButtonMT1040");
                 Assert.Equal("2", Text(form, "readTextBoxMT1040"));
             });
-            Assert.Empty(messages);
+            Assert.Single(messages);
         }
 
         /// <summary>
