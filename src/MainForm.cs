@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Data;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
@@ -115,8 +114,8 @@ namespace Rendalor.Examples.ZrTest
 
             // 文字列の一覧をStreamReaderで読み込む
             // 日本語が含まれる場合
-            System.IO.StreamReader sr = new System.IO.StreamReader(filePath,
-            System.Text.Encoding.GetEncoding("UTF-8"));
+            StreamReader sr = new StreamReader(filePath,
+            Encoding.GetEncoding("UTF-8"));
 
             // すべて読み込む
             string stBuffer = sr.ReadToEnd();
@@ -128,12 +127,12 @@ namespace Rendalor.Examples.ZrTest
             string csvDir = baseFolder + "\\Result";
             // File.Exists is false for a directory, so CreateDirectory is called every time; it
             // does nothing when the folder is already there.
-            if (!System.IO.File.Exists(csvDir))
+            if (!File.Exists(csvDir))
             {
-                System.IO.Directory.CreateDirectory(csvDir);
+                Directory.CreateDirectory(csvDir);
             }
 
-            resourceManager = new NationalInstruments.Visa.ResourceManager();
+            resourceManager = new ResourceManager();
 
             // 改行で分割して配列に格納する
             string[] lines = stBuffer.Split('\n');
@@ -146,8 +145,8 @@ namespace Rendalor.Examples.ZrTest
                 // Each line of duts.txt is "name,type". A line with no comma throws at dut[1], and
                 // a name that fails either check ends the loading of every later line.
                 string[] dut = line.Split(',');
-                String name = dut[0].Trim();
-                String type = dut[1].Trim();
+                string name = dut[0].Trim();
+                string type = dut[1].Trim();
                 if (!Regex.IsMatch(dut[0], "^[0-9a-zA-Z]+$"))
                 {
                     MessageBox.Show("Invalid Name in duts.txt. " + name);
@@ -181,8 +180,8 @@ namespace Rendalor.Examples.ZrTest
 
             // 文字列の一覧をStreamReaderで読み込む
             // 日本語が含まれる場合
-            sr = new System.IO.StreamReader(filePath,
-            System.Text.Encoding.GetEncoding("UTF-8"));
+            sr = new StreamReader(filePath,
+            Encoding.GetEncoding("UTF-8"));
 
             // 末尾まで繰り返す
             while (sr.Peek() != -1)
@@ -900,8 +899,7 @@ namespace Rendalor.Examples.ZrTest
             string moduleId = "";
             mt1040SocketTx = new SimpleClientSocket(textBoxMT1040address.Text, 56001);
             mt1040SocketRx = new SimpleClientSocket(textBoxMT1040address.Text, 56001);
-            string installed;
-            installed = QueryMT1040Tx("INST:CAT?");
+            string installed = QueryMT1040Tx("INST:CAT?");
             // A reply of "-1" to INST:CAT? is taken to mean no application is running, so both
             // port applications are started; otherwise the sockets attach to the module ids
             // already listed.
@@ -1023,11 +1021,11 @@ namespace Rendalor.Examples.ZrTest
             
             if (singleModuleTest)
             {
-                WriteMT1040_Rx($"PMOD:PORT1:CMIS:TUN:TRGP 0");
+                WriteMT1040_Rx("PMOD:PORT1:CMIS:TUN:TRGP 0");
             }
             else
             {
-                WriteMT1040_Tx($"PMOD:PORT1:CMIS:TUN:TRGP 0");
+                WriteMT1040_Tx("PMOD:PORT1:CMIS:TUN:TRGP 0");
             }
 
             mt1040SocketTx.Close();
@@ -1085,7 +1083,7 @@ namespace Rendalor.Examples.ZrTest
                 mbOsaSession.Dispose();
                 return;
             }
-            System.IO.Directory.CreateDirectory(currentDirectory);
+            Directory.CreateDirectory(currentDirectory);
             textBoxROSNR.Text = "";
             startRoughAtt = Convert.ToDouble(textBoxRoughtAttStart.Text);
             stepRoughAtt = 1;
@@ -1242,7 +1240,7 @@ namespace Rendalor.Examples.ZrTest
             WriteATT(currentAtt.Attenuation(att));
 
             // Convert.ToInt16 limits the wait box to 32767 ms; larger or non-numeric text throws.
-            Thread.Sleep((short)Convert.ToInt16((string)textBoxWaitAtt.Invoke(new Func<string>(() => textBoxWaitAtt.Text))));
+            Thread.Sleep(Convert.ToInt16((string)textBoxWaitAtt.Invoke(new Func<string>(() => textBoxWaitAtt.Text))));
 
             if (manualStart)
             {
@@ -1253,14 +1251,12 @@ namespace Rendalor.Examples.ZrTest
             stopwatch.Start();
 
             WriteMS9740B("SSI");
-            string osaOPC;
-            osaOPC = QueryMS9740B("*OPC?");
+            string osaOPC = QueryMS9740B("*OPC?");
             readTextBoxOsa.Invoke(new MethodInvoker(() =>
             {
                 readTextBoxOsa.Text = osaOPC;
             }));
-            string osaApr;
-            osaApr = QueryMS9740B("APR? LDSNR");
+            string osaApr = QueryMS9740B("APR? LDSNR");
             if (save)
             {
                 File.WriteAllText(currentDirectory + "\\" + currentAttText + "_MS9740B_OSNR.txt", osaApr);
@@ -1274,12 +1270,9 @@ namespace Rendalor.Examples.ZrTest
 
             // Markers are set half the signal width either side of the peak; with a peak at
             // 1550.12 nm and width 0.8 nm they land at 1549.72 and 1550.52 nm.
-            string m1 = "MKA " + (Convert.ToDouble(sigPeakWavelength) - signalSpan / 2.0);
-            WriteMS9740B(m1);
-            string m2 = "MKB " + (Convert.ToDouble(sigPeakWavelength) + signalSpan / 2.0);
-            WriteMS9740B(m2);
+            WriteMS9740B("MKA " + (Convert.ToDouble(sigPeakWavelength) - signalSpan / 2.0));
+            WriteMS9740B("MKB " + (Convert.ToDouble(sigPeakWavelength) + signalSpan / 2.0));
 
-            bool isLinked;
             singleResult.osaOSNR = osaOSNR;
             if (manualStart)
             {
@@ -1292,7 +1285,7 @@ namespace Rendalor.Examples.ZrTest
             // without StopMT1040, and linkup then keeps its initial value.
             while (!stopRequest)
             {
-                isLinked = IsMt1040Linked();
+                bool isLinked = IsMt1040Linked();
                 singleResult.linkup = isLinked;
                 // Each pass checks the link before the time check, so the last link state read is
                 // what the step reports.
@@ -1331,8 +1324,7 @@ namespace Rendalor.Examples.ZrTest
             // the parentheses; a reply with less than that throws here.
             string[] tokens = trmedosnr.Split('(', ')', ',');
 
-            string regisOSNR = tokens[2];
-            singleResult.regisOSNR = regisOSNR;
+            singleResult.regisOSNR = tokens[2];
 
             string trmedcorrbits = QueryMT1040Rx("ETHernet:PORT1:IFETch? (TRMEDCORRBITS)");
             if (save)
@@ -1341,9 +1333,7 @@ namespace Rendalor.Examples.ZrTest
             }
 
             tokens = trmedcorrbits.Split('(', ')', ',');
-            var corrambits = tokens[2];
-
-            singleResult.correctedBit = corrambits;
+            singleResult.correctedBit = tokens[2];
 
             string trmedUncorrectedFrames = QueryMT1040Rx("ETHernet:PORT1:IFETch? (TRMEDFRAMESUNCORRERR)");
             if (save)
@@ -1351,12 +1341,9 @@ namespace Rendalor.Examples.ZrTest
                 File.WriteAllText(currentDirectory + "\\" + currentAttText + "_MT1040B_TRMEDFRAMESUNCORRERR.txt", trmedUncorrectedFrames);
             }
 
-            string uncorrectedFramesString = trmedUncorrectedFrames.Replace("(", "").Replace(")", "");
-            singleResult.uncorrectedFrames = uncorrectedFramesString;
-            string txPower = QueryMT1040Rx("PMOD:STAT:PORT1:TPOW?");
-            string rxPower = QueryMT1040Rx("PMOD:STAT:PORT1:RPOW?");
-            singleResult.txPower = txPower;
-            singleResult.rxPower = rxPower;
+            singleResult.uncorrectedFrames = trmedUncorrectedFrames.Replace("(", "").Replace(")", "");
+            singleResult.txPower = QueryMT1040Rx("PMOD:STAT:PORT1:TPOW?");
+            singleResult.rxPower = QueryMT1040Rx("PMOD:STAT:PORT1:RPOW?");
             string fileName = currentChannelText + "_" + dutPairNameShort + "_" + currentAttText.Replace("ATT", "");
             if (save)
             {
@@ -1383,16 +1370,14 @@ namespace Rendalor.Examples.ZrTest
             // Index 1 of the INST:CAT? reply split on parentheses and commas is taken as the first
             // module id, index 6 in GetSecondModuleId as the second, so both rely on the fixed
             // layout of that reply.
-            string moduleId = installedmodules.Split(delimiterChars)[1];
-            return moduleId;
+            return installedmodules.Split(delimiterChars)[1];
         }
 
         private string GetSecondModuleId()
         {
             char[] delimiterChars = { '(', ')', ',' };
             string installedmodules = QueryMT1040Rx("INST:CAT?");
-            string moduleId = installedmodules.Split(delimiterChars)[6];
-            return moduleId;
+            return installedmodules.Split(delimiterChars)[6];
         }
 
         /// <summary>
@@ -1439,8 +1424,7 @@ namespace Rendalor.Examples.ZrTest
                 textBoxResult.Text += resultText + "\r\n";
                 textBoxResult.Select(textBoxResult.Text.Length, 0);
                 textBoxResult.ScrollToCaret();
-                string saveResult = textBoxResult.Text.Replace("\r", "");
-                File.WriteAllText(currentDirectory + "\\result.csv", saveResult);
+                File.WriteAllText(currentDirectory + "\\result.csv", textBoxResult.Text.Replace("\r", ""));
             }));
         }
 
@@ -1521,10 +1505,9 @@ namespace Rendalor.Examples.ZrTest
         private string QueryMS9740B(string command)
         {
             WriteMS9740B(command);
-            string response;
             // Unlike the tester queries, analyser and attenuator replies are returned untrimmed,
             // so callers get any trailing terminator.
-            response = mbOsaSession.RawIO.ReadString();
+            string response = mbOsaSession.RawIO.ReadString();
             readTextBoxOsa.Invoke(new MethodInvoker(() =>
             {
                 readTextBoxOsa.Text += "READ:" + response + "\r\n";
@@ -1548,8 +1531,7 @@ namespace Rendalor.Examples.ZrTest
         private string QueryATT(string command)
         {
             WriteATT(command);
-            string response;
-            response = mbAttSession.RawIO.ReadString();
+            string response = mbAttSession.RawIO.ReadString();
             readTextBoxAtt.Invoke(new MethodInvoker(() =>
             {
                 readTextBoxAtt.Text += "READ:" + response + "\r\n";
