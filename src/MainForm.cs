@@ -82,7 +82,7 @@ namespace Rendalor.Examples.ZrTest
         private Label label22;
         private TextBox textBoxROSNR;
         private GroupBox groupBox9;
-        private TextBox textBoxRoughtAttStart;
+        private TextBox textBoxRoughAttStart;
         private Label label2;
         private TextBox visaATT;
         private TextBox visaOSA;
@@ -211,7 +211,7 @@ namespace Rendalor.Examples.ZrTest
             ComponentResourceManager resources = new ComponentResourceManager(typeof(MainForm));
             groupBox1 = new GroupBox();
             groupBox9 = new GroupBox();
-            textBoxRoughtAttStart = new TextBox();
+            textBoxRoughAttStart = new TextBox();
             label2 = new Label();
             textBoxWaitAtt = new TextBox();
             label15 = new Label();
@@ -283,7 +283,7 @@ namespace Rendalor.Examples.ZrTest
             groupBox1.TabStop = false;
             groupBox1.Text = "ATT";
             // groupBox9
-            groupBox9.Controls.Add(textBoxRoughtAttStart);
+            groupBox9.Controls.Add(textBoxRoughAttStart);
             groupBox9.Controls.Add(label2);
             groupBox9.Location = new Point(17, 21);
             groupBox9.Name = "groupBox9";
@@ -292,12 +292,12 @@ namespace Rendalor.Examples.ZrTest
             groupBox9.TabStop = false;
             groupBox9.Text = "rOSNR Rough Detection";
             groupBox9.Enter += new EventHandler(groupBox9_Enter);
-            // textBoxRoughtAttStart
-            textBoxRoughtAttStart.Location = new Point(50, 24);
-            textBoxRoughtAttStart.Name = "textBoxRoughtAttStart";
-            textBoxRoughtAttStart.Size = new Size(56, 22);
-            textBoxRoughtAttStart.TabIndex = 1;
-            textBoxRoughtAttStart.Text = "13";
+            // textBoxRoughAttStart
+            textBoxRoughAttStart.Location = new Point(50, 24);
+            textBoxRoughAttStart.Name = "textBoxRoughAttStart";
+            textBoxRoughAttStart.Size = new Size(56, 22);
+            textBoxRoughAttStart.TabIndex = 1;
+            textBoxRoughAttStart.Text = "13";
             // label2
             label2.AutoSize = true;
             label2.Location = new Point(6, 28);
@@ -425,7 +425,7 @@ namespace Rendalor.Examples.ZrTest
             comboBoxRX.Name = "comboBoxRX";
             comboBoxRX.Size = new Size(272, 35);
             comboBoxRX.TabIndex = 33;
-            comboBoxRX.SelectedIndexChanged += new EventHandler(comboBoxRX_SelectedIndexChanged);
+            comboBoxRX.SelectedIndexChanged += new EventHandler(ComboBoxRX_SelectedIndexChanged);
             // LabelRx
             LabelRx.AutoSize = true;
             LabelRx.Font = new Font("MS UI Gothic", 16.2F, FontStyle.Bold, GraphicsUnit.Point, 128);
@@ -1007,7 +1007,7 @@ namespace Rendalor.Examples.ZrTest
                 WriteMT1040_Rx("ETH:PORT1:QSFPDD CUST");
             }
 
-            MT1040Guide mT1040Guide = new MT1040Guide();
+            MT1040Guide mt1040Guide = new MT1040Guide();
             string selectedChannel = comboBoxChannel.SelectedItem.ToString();
             // A channel line is read as "grid,CHn,label,wavelength nm"; fewer than four
             // comma-separated fields throws further down.
@@ -1031,9 +1031,9 @@ namespace Rendalor.Examples.ZrTest
             mt1040SocketTx.Close();
             mt1040SocketRx.Close();
 
-            mT1040Guide.Grid(grid + ", Channel " + ch + ", " + tokens[2]);
-            mT1040Guide.ShowDialog();
-            mT1040Guide.Dispose();
+            mt1040Guide.Grid(grid + ", Channel " + ch + ", " + tokens[2]);
+            mt1040Guide.ShowDialog();
+            mt1040Guide.Dispose();
 
             currentChannelText = comboBoxChannel.SelectedItem.ToString().Split(',')[1].Trim();
             wavelength = comboBoxChannel.SelectedItem.ToString().Split(',')[3].Replace("nm", "").Trim();
@@ -1059,7 +1059,7 @@ namespace Rendalor.Examples.ZrTest
 
             AttGuide attGuide = new AttGuide();
             attGuide.ShowDialog();
-            textBoxRoughtAttStart.Text = attGuide.startATT();
+            textBoxRoughAttStart.Text = attGuide.startATT();
             attGuide.Dispose();
 
             readTextBoxAtt.Text = "";
@@ -1085,7 +1085,7 @@ namespace Rendalor.Examples.ZrTest
             }
             Directory.CreateDirectory(currentDirectory);
             textBoxROSNR.Text = "";
-            startRoughAtt = Convert.ToDouble(textBoxRoughtAttStart.Text);
+            startRoughAtt = Convert.ToDouble(textBoxRoughAttStart.Text);
             stepRoughAtt = 1;
             stepPreciseAtt = 0.1;
             // "D" or "E" picks the analyser drive for the SVXML and PRINT commands, by the combo
@@ -1114,7 +1114,7 @@ namespace Rendalor.Examples.ZrTest
             stopRequest = false;
 
             WriteMS9740B("VBW 1KHZ");
-            WriteMS9740B("RES 0.1");      // OSA resolusion is 0.1nm
+            WriteMS9740B("RES 0.1");      // OSA resolution is 0.1nm
             WriteMS9740B("MPT 501");
             WriteMS9740B("SPN 10");
             WriteMS9740B("CNT " + wavelength);
@@ -1628,7 +1628,7 @@ namespace Rendalor.Examples.ZrTest
             txType.Text = dut.Type;
         }
 
-        private void comboBoxRX_SelectedIndexChanged(object sender, EventArgs e)
+        private void ComboBoxRX_SelectedIndexChanged(object sender, EventArgs e)
         {
             Dut dut = (Dut)comboBoxRX.SelectedItem;
             rxType.Text = dut.Type;
